@@ -58,7 +58,7 @@ public static class EscPosImageEncoder
             return;
         }
 
-        if (mode != EscPosImageMode.RasterGs8V0)
+        if (mode != EscPosImageMode.RasterGsV0)
         {
             throw new ArgumentOutOfRangeException(nameof(mode));
         }

@@ -1,0 +1,201 @@
+// Stand-in for MAUI's Windows host (WinUI): it starts the app on its UI thread with Preferences
+// and FileSystem kept in a data folder, attaches the WebView handler to every WebView that a page
+// adds, and is the screen and keyboard on the console: `show`, `click X`, `type X TEXT`,
+// `pick X ITEM`, and `page JSON` for a message that the loaded page posts.
+using System.Reflection;
+using System.Text;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Storage;
+using Microsoft.Web.WebView2.Core;
+
+namespace ZentaVia.Host;
+
+public sealed class HostStandIn
+{
+    private readonly IMauiContext _context;
+
+    private HostStandIn(UiThread ui, IMauiContext context, Window window)
+    {
+        Ui = ui;
+        _context = context;
+        Window = window;
+    }
+
+    public UiThread Ui { get; }
+    public Window Window { get; }
+
+    /// <summary>
+    /// The page on screen: the top modal page, else the window's page.
+    /// </summary>
+    public Page Page => Window.Navigation.ModalStack.LastOrDefault() ?? Window.Page!;
+
+    /// <summary>
+    /// The data folder comes from ZENTAVIA_HOST_DATA, else zentavia-host in the user's data folder.
+    /// </summary>
+    public static async Task<HostStandIn> StartAsync(string? dataFolder = null)
+    {
+        dataFolder ??= Environment.GetEnvironmentVariable("ZENTAVIA_HOST_DATA") is { Length: > 0 } folder
+            ? folder
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "zentavia-host");
+        // Their setters are internal: the platform host sets them at start.
+        SetInternal(typeof(Preferences), "SetDefault", new JsonFilePreferences(Path.Combine(dataFolder, "preferences.json")));
+        SetInternal(typeof(FileSystem), "SetCurrent", new HostFileSystem(dataFolder));
+        var ui = new UiThread();
+        DispatcherProvider.SetCurrent(ui);
+        return await ui.InvokeAsync(() =>
+        {
+            var mauiApp = MauiProgram.CreateMauiApp();
+            var context = new MauiContext(mauiApp.Services);
+            var application = mauiApp.Services.GetRequiredService<IApplication>();
+            var window = (Window)application.CreateWindow(new ActivationState(context));
+            var host = new HostStandIn(ui, context, window);
+            host.Attach(window.Page!);
+            window.ModalPushed += (_, args) => host.Attach(args.Modal);
+            Console.WriteLine($"[host] ventana abierta: {window.Page!.GetType().Name}");
+            return host;
+        });
+    }
+
+    /// <summary>
+    /// Runs one console command on the UI thread and returns what it prints.
+    /// </summary>
+    public Task<string> RunAsync(string line) => Ui.InvokeAsync(() => Run(line.Trim()));
+
+    /// <summary>
+    /// The WebView2 core of the page that the company page shows: the WebView whose document is
+    /// a web page.
+    /// </summary>
+    public CoreWebView2? CompanyPage => Window.Page!.GetVisualTreeDescendants().OfType<WebView>()
+        .Select(view => (view.Handler as StandInWebViewHandler)?.Core)
+        .FirstOrDefault(core => core?.Source.StartsWith("http", StringComparison.OrdinalIgnoreCase) == true);
+
+    private string Run(string line)
+    {
+        var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        var command = parts.ElementAtOrDefault(0) ?? string.Empty;
+        var target = parts.ElementAtOrDefault(1) ?? string.Empty;
+        var rest = parts.ElementAtOrDefault(2) ?? string.Empty;
+        switch (command)
+        {
+            case "show":
+                return Show();
+            case "click" when Find<Button>(target, rest, button => button.Text) is { } button:
+                if (!button.IsEnabled)
+                {
+                    return $"[host] {button.Text} está deshabilitado";
+                }
+
+                button.SendClicked();
+                return $"[host] clic en {button.Text}";
+            case "type" when Find<Entry>(target, "", entry => entry.Placeholder) is { } entry:
+                entry.Text = rest;
+                return $"[host] escrito en {Name(entry) ?? entry.Placeholder}";
+            case "pick" when Find<Picker>(target, "", picker => picker.Title) is { } picker:
+                var index = picker.Items.IndexOf(rest);
+                if (index < 0)
+                {
+                    return $"[host] {rest} no está en la lista";
+                }
+
+                picker.SelectedIndex = index;
+                return $"[host] elegido {rest}";
+            case "page":
+                var json = line["page".Length..].Trim();
+                if (CompanyPage is not { } core)
+                {
+                    return "[host] no hay una página de empresa cargada";
+                }
+
+                core.PostMessageFromPage(json);
+                return $"[host] la página envió {json}";
+            case "click" or "type" or "pick":
+                return $"[host] no hay un control visible llamado {target}";
+            default:
+                return "[host] comandos: show, click X, type X TEXTO, pick X ELEMENTO, page JSON";
+        }
+    }
+
+    /// <summary>
+    /// The first visible control whose x:Name, or whose text (a button's may have spaces), is the
+    /// one given.
+    /// </summary>
+    private T? Find<T>(string target, string rest, Func<T, string?> text) where T : VisualElement
+    {
+        var full = (target + " " + rest).Trim();
+        var controls = Visible(Page).OfType<T>().ToList();
+        return controls.FirstOrDefault(control => Name(control) == target)
+            ?? controls.FirstOrDefault(control => text(control) == full)
+            ?? controls.FirstOrDefault(control => text(control) == target);
+    }
+
+    private string Show()
+    {
+        var screen = new StringBuilder($"== {Page.Title ?? Page.GetType().Name} ==\n");
+        foreach (var element in Visible(Page))
+        {
+            var name = Name(element) is { } id ? $" [{id}]" : string.Empty;
+            var line = element switch
+            {
+                Label label when !string.IsNullOrWhiteSpace(label.Text) => $"{label.Text}",
+                Entry entry => $"entrada{name}: \"{entry.Text}\" ({entry.Placeholder})",
+                Picker picker => $"lista{name} ({picker.Title}): {picker.SelectedItem} <{string.Join(" | ", picker.Items)}>",
+                Button button => $"botón{name}: {button.Text}{(button.IsEnabled ? "" : " (deshabilitado)")}",
+                WebView webView => $"web{name}: {(webView.Handler as StandInWebViewHandler)?.Core.Source}",
+                _ => null
+            };
+            if (line is not null)
+            {
+                screen.AppendLine("  " + line);
+            }
+        }
+
+        return screen.ToString().TrimEnd();
+    }
+
+    private static IEnumerable<VisualElement> Visible(IVisualTreeElement parent)
+    {
+        foreach (var child in parent.GetVisualChildren().OfType<VisualElement>().Where(child => child.IsVisible))
+        {
+            yield return child;
+            foreach (var descendant in Visible(child))
+            {
+                yield return descendant;
+            }
+        }
+    }
+
+    private static string? Name(Element element) => string.IsNullOrEmpty(element.StyleId) ? null : element.StyleId;
+
+    /// <summary>
+    /// Gives every WebView of the page, now and later, the stand-in handler, as the platform does
+    /// once a view is on screen.
+    /// </summary>
+    private void Attach(Page page)
+    {
+        foreach (var webView in page.GetVisualTreeDescendants().OfType<WebView>())
+        {
+            AttachHandler(webView);
+        }
+
+        page.DescendantAdded += (_, args) =>
+        {
+            if (args.Element is WebView webView)
+            {
+                AttachHandler(webView);
+            }
+        };
+    }
+
+    private void AttachHandler(WebView webView)
+    {
+        if (webView.Handler is null)
+        {
+            var handler = new StandInWebViewHandler();
+            handler.SetMauiContext(_context);
+            webView.Handler = handler;
+        }
+    }
+
+    private static void SetInternal(Type type, string method, object value) =>
+        type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [value]);
+}
