@@ -119,8 +119,9 @@ public partial class MainPage : ContentPage
     {
         if (_settingsPanel is null || !_settingsPanel.TryGetCompanyUrl(out var companyUrl))
         {
-            _settingsPanel?.ShowStatus("Indica la empresa o su URL antes de configurar las impresoras.");
+            // FocusUrl opens the company section, which clears the status, so it goes first.
             _settingsPanel?.FocusUrl();
+            _settingsPanel?.ShowStatus("Indica la empresa o su URL antes de configurar las impresoras.");
             return;
         }
 
@@ -1447,8 +1448,8 @@ public partial class MainPage : ContentPage
         // Without a URL there is no page to return to, so the panel stays open.
         if (string.IsNullOrWhiteSpace(_settings.AppUrl))
         {
-            _settingsPanel?.ShowStatus("Configura una dirección web antes de continuar.");
             _settingsPanel?.FocusUrl();
+            _settingsPanel?.ShowStatus("Configura una dirección web antes de continuar.");
             return;
         }
 

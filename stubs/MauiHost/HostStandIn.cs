@@ -90,15 +90,15 @@ public sealed class HostStandIn
             case "type" when Find<Entry>(target, "", entry => entry.Placeholder) is { } entry:
                 entry.Text = rest;
                 return $"[host] escrito en {Name(entry) ?? entry.Placeholder}";
-            case "pick" when Find<Picker>(target, "", picker => picker.Title) is { } picker:
-                var index = picker.Items.IndexOf(rest);
+            case "pick" when FindPicker(line["pick".Length..].Trim()) is var (picker, item):
+                var index = picker.Items.IndexOf(item);
                 if (index < 0)
                 {
-                    return $"[host] {rest} no está en la lista";
+                    return $"[host] {item} no está en la lista";
                 }
 
                 picker.SelectedIndex = index;
-                return $"[host] elegido {rest}";
+                return $"[host] elegido {item}";
             case "page":
                 var json = line["page".Length..].Trim();
                 if (CompanyPage is not { } core)
@@ -126,6 +126,25 @@ public sealed class HostStandIn
         return controls.FirstOrDefault(control => Name(control) == target)
             ?? controls.FirstOrDefault(control => text(control) == full)
             ?? controls.FirstOrDefault(control => text(control) == target);
+    }
+
+    /// <summary>
+    /// A picker's title may have spaces: the longest leading words that name a picker are taken,
+    /// and the rest is the item.
+    /// </summary>
+    private (Picker, string)? FindPicker(string text)
+    {
+        var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        for (var count = words.Length - 1; count > 0; count--)
+        {
+            var name = string.Join(' ', words[..count]);
+            if (Find<Picker>(name, "", picker => picker.Title) is { } picker)
+            {
+                return (picker, string.Join(' ', words[count..]));
+            }
+        }
+
+        return null;
     }
 
     private string Show()

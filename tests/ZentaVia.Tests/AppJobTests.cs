@@ -1,0 +1,237 @@
+using Microsoft.Maui.Storage;
+using ZentaVia.Models;
+using ZentaVia.Services;
+
+namespace ZentaVia.Tests;
+
+/// <summary>
+/// The jobs as a user does them: the app started on the host stand-in, driven through its screen
+/// and through the messages that the company page posts.
+/// </summary>
+public sealed class AppJobTests
+{
+    [Fact]
+    public async Task WithoutCompanyThePanelOpensOnCompanyAndCannotClose()
+    {
+        var session = await HostSession.StartAsync();
+
+        var screen = await session.RunAsync("show");
+        Assert.Contains("Empresa y conexión", screen);
+        Assert.Contains("entrada [UrlEntry]", screen);
+
+        await session.RunAsync("click BackButton");
+        await session.RunAsync("click Cerrar");
+        Assert.Contains("Configura una dirección web antes de continuar.", await session.RunAsync("show"));
+    }
+
+    [Fact]
+    public async Task SavingATenantStoresItsUrlLoadsThePageAndInstallsTheBridge()
+    {
+        var session = await HostSession.StartAsync();
+
+        await session.RunAsync("type UrlEntry acme");
+        await session.RunAsync("click Guardar cambios");
+
+        const string url = "https://acme.app.tenants-host.example/";
+        Assert.Equal(url, await session.OnUiAsync(() => Preferences.Default.Get("app_url", "")));
+        var page = session.Host.CompanyPage!;
+        Assert.Equal(url, page.Source);
+        Assert.Contains(MainPage.CreateBridgeScript(), page.DocumentScripts);
+    }
+
+    [Fact]
+    public async Task AnInvalidCompanyShowsItsError()
+    {
+        var session = await HostSession.StartAsync();
+
+        await session.RunAsync("type UrlEntry ftp://acme");
+        await session.RunAsync("click Guardar cambios");
+
+        Assert.Contains("Ingresa el nombre de la empresa o una URL http/https válida.", await session.RunAsync("show"));
+        Assert.Null(session.Host.CompanyPage);
+    }
+
+    [Fact]
+    public async Task ThePanelStartsOnHomeWhereItCanOnlyClose()
+    {
+        var session = await HostSession.StartAsync();
+
+        var (title, save, back, wentBack) = await session.Host.Ui.InvokeAsync(async () =>
+        {
+            var panel = new SettingsPanelView();
+            panel.LoadSettings(AppWebviewSettings.CreateDefault());
+            var title = panel.FindByName<Label>("SectionTitle").Text;
+            return (title, panel.FindByName<Button>("SectionSaveButton").IsVisible,
+                panel.FindByName<Button>("BackButton").Text, await panel.GoBackAsync());
+        });
+
+        Assert.Equal("Configuración", title);
+        Assert.False(save);
+        Assert.Equal("Cerrar", back);
+        Assert.False(wentBack);
+    }
+
+    [Fact]
+    public async Task OpenSettingsFromThePageShowsThePanel()
+    {
+        var session = await HostSession.StartAsync("acme");
+        Assert.DoesNotContain("Impresoras", await session.RunAsync("show"));
+
+        await session.RunAsync("""page {"type":"openSettings","payload":{}}""");
+
+        Assert.Contains("botón [OpenPrintersButton]: Impresoras", await WaitForScreenAsync(session, "Impresoras"));
+    }
+
+    [Fact]
+    public async Task SyncedDestinationsAreStoredForTheCompany()
+    {
+        var session = await HostSession.StartAsync("acme");
+
+        await session.RunAsync("""page {"type":"syncComandaDestinations","payload":{"destinos":[" cocina ","BAR",3]}}""");
+        await Task.Delay(300);
+
+        var stored = await session.OnUiAsync(() => new AppWebviewSettingsService().Load().ComandaDestinations);
+        Assert.Equal(["BAR", "COCINA"], stored);
+    }
+
+    [Fact]
+    public async Task RefreshMergesTheDestinationsThatThePageReturns()
+    {
+        var session = await HostSession.StartAsync("acme");
+
+        await OpenPrinterSettingsAsync(session, "COCINA", "BAR");
+
+        var screen = await session.RunAsync("show");
+        Assert.Contains("Destinos actualizados de Lanrera: 2.", screen);
+        Assert.Contains("lista (Impresora para COCINA)", screen);
+        Assert.Contains("lista (Impresora para BAR)", screen);
+    }
+
+    [Fact]
+    public async Task AComandaPrintsOnceOnItsDestinationsPrinterOnTheChosenPaper()
+    {
+        var session = await HostSession.StartAsync("acme");
+        await OpenPrinterSettingsAsync(session, "COCINA");
+        await session.RunAsync("pick Impresora para COCINA Cocina 80mm");
+        await session.RunAsync("click SaveButton");
+
+        var first = await PrintComandaAsync(session, "1", """ "destino":"cocina","claveUnica":"A-1" """);
+        var second = await PrintComandaAsync(session, "2", """ "destino":"cocina","claveUnica":"A-1" """);
+
+        Assert.Contains("\"success\":true", first);
+        Assert.Contains("\"printerName\":\"Cocina 80mm\"", first);
+        Assert.Contains("\"usedFallback\":false", first);
+        Assert.Contains("\"success\":true", second);
+        var spooled = Assert.Single(session.SpooledFiles("Cocina 80mm"));
+        using var printed = PdfSharpCore.Pdf.IO.PdfReader.Open(spooled, PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.Import);
+        Assert.Equal(80, printed.Pages[0].Width.Millimeter, 0);
+        Assert.Equal(297, printed.Pages[0].Height.Millimeter, 0);
+    }
+
+    [Fact]
+    public async Task APrinterThatIsNotInstalledFallsBackToTheWindowsDefault()
+    {
+        var session = await HostSession.StartAsync("acme");
+
+        var result = await PrintComandaAsync(session, "1", """ "printerName":"Perdida","idComanda":42 """);
+
+        Assert.Contains("\"success\":true", result);
+        Assert.Contains("\"printerName\":\"Caja\"", result);
+        Assert.Contains("\"usedFallback\":true", result);
+        Assert.Single(session.SpooledFiles("Caja"));
+    }
+
+    [Fact]
+    public async Task AComandaWithoutKeyIsAnsweredWithTheJournalsMessage()
+    {
+        var session = await HostSession.StartAsync("acme");
+
+        var result = await PrintComandaAsync(session, "1", """ "destino":"BAR" """);
+
+        Assert.Contains("\"success\":false", result);
+        Assert.Contains("La comanda necesita una clave unica o su identificador antes de imprimir.", result);
+        Assert.False(Directory.Exists(session.Spool));
+    }
+
+    [Fact]
+    public async Task PrintCurrentPrintsThePageAndPrintHtmlPrintsNothing()
+    {
+        var session = await HostSession.StartAsync("acme");
+
+        await session.RunAsync("""page {"type":"printHtml","payload":{"html":"<p>x</p>"}}""");
+        await Task.Delay(300);
+        Assert.False(Directory.Exists(session.Spool));
+
+        await session.RunAsync("""page {"type":"printCurrent","payload":{}}""");
+        await Task.Delay(300);
+        var page = Assert.Single(session.SpooledFiles("Caja"));
+        Assert.Equal("https://acme.app.tenants-host.example/", File.ReadAllText(page));
+    }
+
+    [Fact]
+    public async Task TestPrintsFromThePrinterManager()
+    {
+        var session = await HostSession.StartAsync("acme");
+        await OpenPrinterSettingsAsync(session);
+        await session.RunAsync("click Administrar impresoras");
+
+        await session.RunAsync("click Probar");
+        Assert.Contains("Barra 58mm: Impreso en Barra 58mm.", await WaitForScreenAsync(session, "Impreso en"));
+        Assert.Single(session.SpooledFiles("Barra 58mm"));
+
+        await session.RunAsync("click Probar con vista previa");
+        var preview = await WaitForScreenAsync(session, "Prueba de PDF original");
+        Assert.Contains("botón: Imprimir…", preview);
+        Assert.DoesNotContain("deshabilitado", preview);
+    }
+
+    [Fact]
+    public async Task ReadScaleOnAMissingPortIsAnsweredWithTheServicesMessage()
+    {
+        var session = await HostSession.StartAsync("acme", """, "windows_scale_port": "COM9" """);
+
+        await session.RunAsync("""page {"type":"readScale","payload":{"requestId":"r1"}}""");
+
+        var script = await session.WaitForScriptAsync("LanreraScale.__complete(\"r1\"");
+        Assert.Contains("El puerto configurado (COM9) no esta disponible.", script);
+    }
+
+    /// <summary>
+    /// Opens Impresoras from the settings panel and answers, as the page would, the request for
+    /// its destinations.
+    /// </summary>
+    private static async Task OpenPrinterSettingsAsync(HostSession session, params string[] destinations)
+    {
+        await session.RunAsync("""page {"type":"openSettings"}""");
+        await WaitForScreenAsync(session, "Impresoras");
+        await session.RunAsync("click Impresoras");
+        var request = await session.WaitForScriptAsync("requestComandaDestinations(");
+        var requestId = request.Split("requestComandaDestinations(\"")[1].Split('"')[0];
+        var list = string.Join(",", destinations.Select(code => $"\"{code}\""));
+        await session.RunAsync($$$"""page {"type":"comandaDestinationsResult","payload":{"requestId":"{{{requestId}}}","success":true,"destinos":[{{{list}}}]}}""");
+        await WaitForScreenAsync(session, "Destinos actualizados");
+    }
+
+    private static async Task<string> PrintComandaAsync(HostSession session, string requestId, string fields)
+    {
+        var pdf = Convert.ToBase64String(HostSession.Pdf((80, 100)));
+        await session.RunAsync($$$"""page {"type":"printComanda","payload":{"requestId":"{{{requestId}}}","automatico":true,"base64":"data:application/pdf;base64,{{{pdf}}}",{{{fields}}}}}""");
+        return await session.WaitForScriptAsync($"LanreraPrint.__complete(\"{requestId}\"");
+    }
+
+    private static async Task<string> WaitForScreenAsync(HostSession session, string text)
+    {
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            var screen = await session.RunAsync("show");
+            if (screen.Contains(text, StringComparison.Ordinal))
+            {
+                return screen;
+            }
+
+            await Task.Delay(50);
+        }
+
+        throw new TimeoutException("The screen never showed " + text);
+    }
+}
