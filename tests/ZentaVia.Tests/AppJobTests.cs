@@ -11,7 +11,7 @@ namespace ZentaVia.Tests;
 public sealed class AppJobTests
 {
     [Fact]
-    public async Task WithoutCompanyThePanelOpensOnCompanyAndCannotClose()
+    public async Task WithoutCompanyThePanelOpensOnCompanyAndNeitherClosesNorOpensPrinters()
     {
         var session = await HostSession.StartAsync();
 
@@ -22,6 +22,10 @@ public sealed class AppJobTests
         await session.RunAsync("click BackButton");
         await session.RunAsync("click Cerrar");
         Assert.Contains("Configura una dirección web antes de continuar.", await session.RunAsync("show"));
+
+        await session.RunAsync("click BackButton");
+        await session.RunAsync("click Impresoras");
+        Assert.Contains("Indica la empresa o su URL antes de configurar las impresoras.", await session.RunAsync("show"));
     }
 
     [Fact]
