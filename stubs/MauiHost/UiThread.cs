@@ -21,7 +21,18 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 
     public override void Post(SendOrPostCallback d, object? state) => _queue.Add(() => d(state));
 
-    public override void Send(SendOrPostCallback d, object? state) => InvokeAsync(() => d(state)).Wait();
+    public override void Send(SendOrPostCallback d, object? state)
+    {
+        // On the UI thread itself, waiting for the queue would never end.
+        if (IsDispatchRequired)
+        {
+            InvokeAsync(() => d(state)).Wait();
+        }
+        else
+        {
+            d(state);
+        }
+    }
 
     public bool Dispatch(Action action)
     {
