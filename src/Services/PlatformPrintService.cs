@@ -176,7 +176,7 @@ public sealed class PlatformPrintService : IPrintService
             }
             catch (IOException)
             {
-                // The print view may still hold the file; the cache folder is cleaned by the system.
+                // The print view may still hold the file; then the job folder stays in the cache.
             }
         }
     }
