@@ -1,7 +1,8 @@
 // Stand-in for MAUI's Windows host (WinUI): it starts the app on its UI thread with Preferences
 // and FileSystem kept in a data folder, attaches the WebView handler to every WebView that a page
-// adds, and is the screen and keyboard on the console: `show`, `click X`, `type X TEXT`,
-// `pick X ITEM`, and `page JSON` for a message that the loaded page posts.
+// adds, shows the app's alerts, and is the screen and keyboard on the console: `show`, `click X`
+// (also a button of the open alert), `type X TEXT`, `pick X ITEM`, and `page JSON` for a message
+// that the loaded page posts.
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui.Dispatching;
@@ -13,11 +14,13 @@ namespace ZentaVia.Host;
 public sealed class HostStandIn
 {
     private readonly IMauiContext _context;
+    private readonly HostAlerts _alerts;
 
-    private HostStandIn(UiThread ui, IMauiContext context, Window window)
+    private HostStandIn(UiThread ui, IMauiContext context, HostAlerts alerts, Window window)
     {
         Ui = ui;
         _context = context;
+        _alerts = alerts;
         Window = window;
     }
 
@@ -45,10 +48,14 @@ public sealed class HostStandIn
         return await ui.InvokeAsync(() =>
         {
             var mauiApp = MauiProgram.CreateMauiApp();
-            var context = new MauiContext(mauiApp.Services);
+            var alerts = new HostAlerts(mauiApp.Services);
+            var context = new MauiContext(alerts);
             var application = mauiApp.Services.GetRequiredService<IApplication>();
             var window = (Window)application.CreateWindow(new ActivationState(context));
-            var host = new HostStandIn(ui, context, window);
+            // With these the window's alert manager subscribes and the page's alerts reach it.
+            window.Handler = WithContext(new HostWindowHandler(), context);
+            window.Page!.Handler = WithContext(new HostPageHandler(), context);
+            var host = new HostStandIn(ui, context, alerts, window);
             host.Attach(window.Page!);
             window.ModalPushed += (_, args) => host.Attach(args.Modal);
             Console.WriteLine($"[host] ventana abierta: {window.Page!.GetType().Name}");
@@ -79,6 +86,8 @@ public sealed class HostStandIn
         {
             case "show":
                 return Show();
+            case "click" when _alerts.TryAnswer((target + " " + rest).Trim()):
+                return $"[host] alerta respondida: {(target + " " + rest).Trim()}";
             case "click" when Find<Button>(target, rest, button => button.Text) is { } button:
                 if (!button.IsEnabled)
                 {
@@ -87,10 +96,10 @@ public sealed class HostStandIn
 
                 button.SendClicked();
                 return $"[host] clic en {button.Text}";
-            case "type" when Find<Entry>(target, "", entry => entry.Placeholder) is { } entry:
-                entry.Text = rest;
+            case "type" when FindByLeadingWords<Entry>(line["type".Length..].Trim(), 0, entry => entry.Placeholder) is var (entry, text):
+                entry.Text = text;
                 return $"[host] escrito en {Name(entry) ?? entry.Placeholder}";
-            case "pick" when FindPicker(line["pick".Length..].Trim()) is var (picker, item):
+            case "pick" when FindByLeadingWords<Picker>(line["pick".Length..].Trim(), 1, picker => picker.Title) is var (picker, item):
                 var index = picker.Items.IndexOf(item);
                 if (index < 0)
                 {
@@ -129,18 +138,18 @@ public sealed class HostStandIn
     }
 
     /// <summary>
-    /// A picker's title may have spaces: the longest leading words that name a picker are taken,
-    /// and the rest is the item.
+    /// A picker's title or an entry's placeholder may have spaces: the longest leading words that
+    /// name a control are taken, and the rest, of at least the words given, is the item or text.
     /// </summary>
-    private (Picker, string)? FindPicker(string text)
+    private (T, string)? FindByLeadingWords<T>(string text, int restWords, Func<T, string?> title) where T : VisualElement
     {
         var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        for (var count = words.Length - 1; count > 0; count--)
+        for (var count = words.Length - restWords; count > 0; count--)
         {
             var name = string.Join(' ', words[..count]);
-            if (Find<Picker>(name, "", picker => picker.Title) is { } picker)
+            if (Find(name, "", title) is { } control)
             {
-                return (picker, string.Join(' ', words[count..]));
+                return (control, string.Join(' ', words[count..]));
             }
         }
 
@@ -166,6 +175,11 @@ public sealed class HostStandIn
             {
                 screen.AppendLine("  " + line);
             }
+        }
+
+        if (_alerts.Screen is { } alert)
+        {
+            screen.AppendLine("  " + alert.Replace("\n", "\n  "));
         }
 
         return screen.ToString().TrimEnd();
@@ -209,10 +223,14 @@ public sealed class HostStandIn
     {
         if (webView.Handler is null)
         {
-            var handler = new StandInWebViewHandler();
-            handler.SetMauiContext(_context);
-            webView.Handler = handler;
+            webView.Handler = WithContext(new StandInWebViewHandler(), _context);
         }
+    }
+
+    private static T WithContext<T>(T handler, IMauiContext context) where T : IElementHandler
+    {
+        handler.SetMauiContext(context);
+        return handler;
     }
 
     private static void SetInternal(Type type, string method, object value) =>

@@ -112,6 +112,50 @@ public sealed class AppJobTests
     }
 
     [Fact]
+    public async Task LeavingPrintersWithAnUnsavedChangeAsksWhetherToDiscardIt()
+    {
+        var session = await HostSession.StartAsync("acme");
+        await OpenPrinterSettingsAsync(session, "COCINA");
+        await session.RunAsync("pick Impresora para COCINA Cocina 80mm");
+
+        await session.RunAsync("click Volver");
+        Assert.Contains("alerta: Cambios sin guardar: Hay cambios en las impresoras. ¿Deseas descartarlos?", await session.RunAsync("show"));
+        await session.RunAsync("click Seguir editando");
+        var editing = await session.RunAsync("show");
+        Assert.DoesNotContain("alerta:", editing);
+        Assert.Contains("lista (Impresora para COCINA): Cocina 80mm", editing);
+
+        await session.RunAsync("click Volver");
+        await session.RunAsync("click Descartar cambios");
+        var home = await session.RunAsync("show");
+        Assert.Contains("botón [OpenPrintersButton]: Impresoras", home);
+        Assert.DoesNotContain("Impresora para COCINA", home);
+    }
+
+    [Fact]
+    public async Task ADestinationIsAddedInThePrinterPanelAndSavedForTheCompany()
+    {
+        var session = await HostSession.StartAsync("acme");
+        await OpenPrinterSettingsAsync(session, "COCINA");
+        await session.RunAsync("click + Agregar destino existente");
+
+        await session.RunAsync("click Listo");
+        Assert.Contains("Escribe el código del destino.", await session.RunAsync("show"));
+        await session.RunAsync("type Código existente en Lanrera cocina");
+        await session.RunAsync("click Listo");
+        Assert.Contains("Este destino ya está en la lista.", await session.RunAsync("show"));
+        await session.RunAsync("type Código existente en Lanrera postres");
+        await session.RunAsync("click Listo");
+        var screen = await session.RunAsync("show");
+        Assert.Contains("lista (Impresora para POSTRES)", screen);
+        Assert.Contains("Cambios sin guardar", screen);
+
+        await session.RunAsync("click SaveButton");
+        var stored = await session.OnUiAsync(() => new AppWebviewSettingsService().Load().ComandaDestinations);
+        Assert.Equal(["COCINA", "POSTRES"], stored);
+    }
+
+    [Fact]
     public async Task AComandaPrintsOnceOnItsDestinationsPrinterOnTheChosenPaper()
     {
         var session = await HostSession.StartAsync("acme");
@@ -163,7 +207,8 @@ public sealed class AppJobTests
         var session = await HostSession.StartAsync("acme");
 
         await session.RunAsync("""page {"type":"printHtml","payload":{"html":"<p>x</p>"}}""");
-        await Task.Delay(300);
+        Assert.Contains("alerta: Lanrera App: La impresion HTML no esta habilitada.", await WaitForScreenAsync(session, "alerta:"));
+        await session.RunAsync("click OK");
         Assert.False(Directory.Exists(session.Spool));
 
         await session.RunAsync("""page {"type":"printCurrent","payload":{}}""");
