@@ -145,16 +145,15 @@ public sealed class PlatformPrintService : IPrintService
         Directory.CreateDirectory(jobFolder);
         try
         {
-            var sourcePath = Path.Combine(jobFolder, "source.pdf");
-            if (pdfUri.IsFile)
+            // PrepareAsync leaves the PDF as source.pdf in the job folder; a download goes there
+            // directly.
+            var preparedPath = Path.Combine(jobFolder, "source.pdf");
+            if (!pdfUri.IsFile)
             {
-                sourcePath = pdfUri.LocalPath;
-            }
-            else
-            {
-                await DownloadAsync(core, pdfUri, sourcePath, cancellationToken);
+                await DownloadAsync(core, pdfUri, preparedPath, cancellationToken);
             }
 
+            var sourcePath = pdfUri.IsFile ? pdfUri.LocalPath : preparedPath;
             var (width, height) = await WindowsPdfPrintDocument.PrepareAsync(sourcePath, jobFolder, cancellationToken);
             // The size that the page measured wins over the one read from the file.
             if (request.PdfPageWidthInches > 0 && request.PdfPageHeightInches > 0)
@@ -164,7 +163,7 @@ public sealed class PlatformPrintService : IPrintService
 
             var printPath = Path.Combine(jobFolder, "print.pdf");
             var paper = WindowsPrinterPdfLayout.Prepare(
-                Path.Combine(jobFolder, "source.pdf"), printPath, printerName, width, height, cancellationToken);
+                preparedPath, printPath, printerName, width, height, cancellationToken);
             await NavigateAsync(core, new Uri(printPath).AbsoluteUri, cancellationToken);
             return await PrintShownPageAsync(core, printerName, paper);
         }

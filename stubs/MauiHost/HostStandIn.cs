@@ -82,12 +82,14 @@ public sealed class HostStandIn
         var command = parts.ElementAtOrDefault(0) ?? string.Empty;
         var target = parts.ElementAtOrDefault(1) ?? string.Empty;
         var rest = parts.ElementAtOrDefault(2) ?? string.Empty;
+        // All that follows the command: a JSON message, or a name and a text that may have spaces.
+        var argument = line[command.Length..].Trim();
         switch (command)
         {
             case "show":
                 return Show();
-            case "click" when _alerts.TryAnswer((target + " " + rest).Trim()):
-                return $"[host] alerta respondida: {(target + " " + rest).Trim()}";
+            case "click" when _alerts.TryAnswer(argument):
+                return $"[host] alerta respondida: {argument}";
             case "click" when Find<Button>(target, rest, button => button.Text) is { } button:
                 if (!button.IsEnabled)
                 {
@@ -96,10 +98,10 @@ public sealed class HostStandIn
 
                 button.SendClicked();
                 return $"[host] clic en {button.Text}";
-            case "type" when FindByLeadingWords<Entry>(line["type".Length..].Trim(), 0, entry => entry.Placeholder) is var (entry, text):
+            case "type" when FindByLeadingWords<Entry>(argument, 0, entry => entry.Placeholder) is var (entry, text):
                 entry.Text = text;
                 return $"[host] escrito en {Name(entry) ?? entry.Placeholder}";
-            case "pick" when FindByLeadingWords<Picker>(line["pick".Length..].Trim(), 1, picker => picker.Title) is var (picker, item):
+            case "pick" when FindByLeadingWords<Picker>(argument, 1, picker => picker.Title) is var (picker, item):
                 var index = picker.Items.IndexOf(item);
                 if (index < 0)
                 {
@@ -109,14 +111,13 @@ public sealed class HostStandIn
                 picker.SelectedIndex = index;
                 return $"[host] elegido {item}";
             case "page":
-                var json = line["page".Length..].Trim();
                 if (CompanyPage is not { } core)
                 {
                     return "[host] no hay una página de empresa cargada";
                 }
 
-                core.PostMessageFromPage(json);
-                return $"[host] la página envió {json}";
+                core.PostMessageFromPage(argument);
+                return $"[host] la página envió {argument}";
             case "click" or "type" or "pick":
                 return $"[host] no hay un control visible llamado {target}";
             default:
