@@ -315,7 +315,7 @@ public partial class MainPage : ContentPage
 
             // The company URL may have changed in the form while waiting. In that case the reply
             // is discarded rather than saved under the wrong company.
-            if (!PrinterSettingsDraft.SameCompany(requestCompanyUrl, _settings.AppUrl))
+            if (!PrinterSettingsDraft.SameCompany(panel.CompanyUrl, _settings.AppUrl))
             {
                 return;
             }
@@ -473,9 +473,13 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        // The last real navigation URL is recorded for the origin checks on custom-scheme
-        // messages.
-        _currentUrl = e.Url;
+        // A navigation away from the company is recorded at once for the origin checks on
+        // custom-scheme messages; one toward the company counts only once it has loaded
+        // (Navigated), because until then the page that started it still sends the messages.
+        if (!IsAppOrigin(e.Url))
+        {
+            _currentUrl = e.Url;
+        }
     }
 
     private async void OnLanreraWebViewNavigated(object? sender, WebNavigatedEventArgs e)

@@ -146,7 +146,9 @@ public sealed class PrintRequest
             return null;
         }
 
-        if (Uri.TryCreate(rawUrl, UriKind.Absolute, out var absolute))
+        // A root-relative path such as "/comanda.pdf" parses as an absolute file URI on Unix, so
+        // it is resolved against the page like any other relative URL.
+        if (!rawUrl.StartsWith('/') && Uri.TryCreate(rawUrl, UriKind.Absolute, out var absolute))
         {
             return absolute.ToString();
         }

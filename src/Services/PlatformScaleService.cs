@@ -123,11 +123,12 @@ public class PlatformScaleService : IScaleService
             decimal? lastWeight = null;
             TimeSpan? lastReadingElapsed = null;
 
-            // Before the first weight, wait up to FrameTimeout overall; after it, stop once no new
-            // weight has arrived for ReadingInactivityWindow.
-            while (lastReadingElapsed is null
-                ? stopwatch.Elapsed < FrameTimeout
-                : stopwatch.Elapsed - lastReadingElapsed.Value < ReadingInactivityWindow)
+            // Wait up to FrameTimeout overall, so a scale that sends without pause still returns its
+            // last weight; after the first weight, stop sooner once no new weight has arrived for
+            // ReadingInactivityWindow.
+            while (stopwatch.Elapsed < FrameTimeout &&
+                (lastReadingElapsed is null ||
+                 stopwatch.Elapsed - lastReadingElapsed.Value < ReadingInactivityWindow))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 try

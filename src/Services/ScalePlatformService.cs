@@ -139,7 +139,11 @@ public sealed class ScalePlatformService : IAsyncDisposable
         {
             _usbPort.Open(connection);
             _usbPort.SetParameters(baudRate, dataBits, ToStopBits(stopBits), ToParity(parity));
-            _readTask = Task.Run(() => ReadLoop(_usbPort, onFrame, _readCancellation.Token));
+            // The task gets this port and token, not the fields, which a disconnect may clear
+            // before it starts.
+            var usbPort = _usbPort;
+            var readToken = _readCancellation.Token;
+            _readTask = Task.Run(() => ReadLoop(usbPort, onFrame, readToken));
         }
         catch (Exception exception)
         {
@@ -182,10 +186,12 @@ public sealed class ScalePlatformService : IAsyncDisposable
                 _bluetoothSocket = socket;
                 _bluetoothInput = socket.InputStream;
                 _bluetoothOutput = socket.OutputStream;
+                var input = _bluetoothInput!;
+                var readToken = _readCancellation.Token;
                 _readTask = Task.Run(() => ReadStreamLoop(
-                    _bluetoothInput!,
+                    input,
                     onFrame,
-                    _readCancellation.Token));
+                    readToken));
 
                 return;
             }
@@ -305,7 +311,9 @@ public sealed class ScalePlatformService : IAsyncDisposable
             }
             catch (Java.IO.IOException)
             {
-                // Timeout normal: la báscula aún no ha respondido.
+                // Un timeout devuelve 0 bytes, no una excepción: el lector se desconectó o falló, y
+                // cada nueva lectura fallaría al instante.
+                return;
             }
             catch (OperationCanceledException)
             {
@@ -407,8 +415,16 @@ public sealed class ScalePlatformService : IAsyncDisposable
 
         var receiver = new UsbPermissionBroadcastReceiver(completionSource, ActionUsbPermission);
         var filter = new IntentFilter(ActionUsbPermission);
-        context.RegisterReceiver(receiver, filter,
-            Android.Content.PM.ReceiverFlags.NotExported);
+        // The overload with flags exists only from Android 8.0 (API 26).
+        if (OperatingSystem.IsAndroidVersionAtLeast(26))
+        {
+            context.RegisterReceiver(receiver, filter,
+                Android.Content.PM.ReceiverFlags.NotExported);
+        }
+        else
+        {
+            context.RegisterReceiver(receiver, filter);
+        }
 
         try
         {

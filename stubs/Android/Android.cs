@@ -51,7 +51,15 @@ namespace Android.Content
 
         public object? GetSystemService(string name) => Services.GetValueOrDefault(name);
 
-        public Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, Android.Content.PM.ReceiverFlags flags)
+        /// <summary>
+        /// Added in Android 8.0 (API 26); an older Android has no such method.
+        /// </summary>
+        public Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, Android.Content.PM.ReceiverFlags flags) =>
+            OperatingSystem.IsAndroidVersionAtLeast(26)
+                ? RegisterReceiver(receiver, filter)
+                : throw new MissingMethodException("Context", "registerReceiver(BroadcastReceiver, IntentFilter, int)");
+
+        public Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter)
         {
             lock (_receivers)
             {
@@ -143,11 +151,25 @@ namespace Android.Hardware.Usb
     /// </summary>
     public sealed class UsbDevice(string deviceName, string? productName, int vendorId, int productId, byte[]? serialBytes = null)
     {
+        private int _reads;
+
         public string DeviceName { get; } = deviceName;
         public string? ProductName { get; } = productName;
         public int VendorId { get; } = vendorId;
         public int ProductId { get; } = productId;
         internal byte[]? SerialBytes { get; } = serialBytes;
+
+        /// <summary>
+        /// False once the device is unplugged: its port's reads then fail.
+        /// </summary>
+        public bool Attached { get; set; } = true;
+
+        /// <summary>
+        /// How many reads its serial port has been asked for.
+        /// </summary>
+        public int Reads => _reads;
+
+        internal void CountRead() => Interlocked.Increment(ref _reads);
     }
 
     public sealed class UsbDeviceConnection(UsbDevice device)

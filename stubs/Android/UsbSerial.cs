@@ -57,10 +57,17 @@ namespace Hoho.Android.UsbSerial.Driver
         }
 
         /// <summary>
-        /// Returns 0 after the timeout when the device sends nothing more, as the library does.
+        /// Returns 0 after the timeout when the device sends nothing more, and fails once it is
+        /// unplugged, as the library does.
         /// </summary>
         public int Read(byte[] dest, int timeoutMillis)
         {
+            device.CountRead();
+            if (!device.Attached)
+            {
+                throw new Java.IO.IOException("USB device detached");
+            }
+
             var count = _input?.Read(dest, 0, Math.Min(dest.Length, 8)) ?? 0;
             if (count == 0)
             {

@@ -35,6 +35,24 @@ public sealed class AndroidScaleTests
     }
 
     [Fact]
+    public async Task AnUnpluggedUsbReaderIsNoLongerRead()
+    {
+        var device = new UsbDevice("/dev/bus/usb/001/002", "CH340", 0x1A86, 0x7523, Encoding.ASCII.GetBytes("1.250kg\u0003"));
+        UsbContext(device).UserGrantsPermission = true;
+        var weights = new List<decimal>();
+        await using var service = new ScalePlatformService();
+        await service.ConnectUsbAsync(0x1A86, 0x7523, 9600, 8, 1, "None", weights.Add);
+        await WaitAsync(() => weights.Count == 1);
+
+        device.Attached = false;
+        await Task.Delay(300);
+        var reads = device.Reads;
+        await Task.Delay(300);
+
+        Assert.Equal(reads, device.Reads);
+    }
+
+    [Fact]
     public async Task ADeniedUsbPermissionFails()
     {
         UsbContext(new UsbDevice("/dev/bus/usb/001/002", "CH340", 0x1A86, 0x7523, [0x31]));

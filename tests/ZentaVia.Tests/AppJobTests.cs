@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Maui.Storage;
 using ZentaVia.Models;
 using ZentaVia.Services;
@@ -243,6 +244,57 @@ public sealed class AppJobTests
 
         var script = await session.WaitForScriptAsync("LanreraScale.__complete(\"r1\"");
         Assert.Contains("El puerto configurado (COM9) no esta disponible.", script);
+    }
+
+    [Fact]
+    public async Task ReadScaleReturnsTheLastWeightOfAScaleThatSendsWithoutPause()
+    {
+        // The stand-in scale stands over a listed serial port in its own mount namespace, so the
+        // app runs there as its own program (examples/Host), fed one command on its console.
+        var folder = Directory.CreateTempSubdirectory("zentavia-test-").FullName;
+        File.WriteAllText(Path.Combine(folder, "preferences.json"), """{"app_url": "acme", "windows_scale_port": "/dev/ttyS0"}""");
+        var scale = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/scale/scale.py"));
+        var start = new ProcessStartInfo("python3", [scale, "--weight", "2.5", "--continuous", "--", "dotnet", Path.Combine(AppContext.BaseDirectory, "Host.dll")])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            Environment = { ["ZENTAVIA_HOST_DATA"] = folder }
+        };
+        using var host = Process.Start(start)!;
+
+        await host.StandardInput.WriteLineAsync("""page {"type":"readScale","payload":{"requestId":"r1"}}""");
+        string? line;
+        do
+        {
+            line = await host.StandardOutput.ReadLineAsync();
+        }
+        while (line is not null && !line.Contains("LanreraScale.__complete(\"r1\"", StringComparison.Ordinal));
+        host.StandardInput.Close();
+        await host.WaitForExitAsync();
+
+        Assert.Contains("\"success\":true,\"weight\":2.500,", line);
+    }
+
+    [Fact]
+    public async Task ABridgeLinkIsObeyedOnlyFromTheLoadedCompanyPage()
+    {
+        var session = await HostSession.StartAsync("acme");
+        var view = await session.OnUiAsync(() => session.Host.Window.Page!.GetVisualTreeDescendants().OfType<WebView>().Single());
+        const string openSettings = "lanreraapp://bridge?payload=%7B%22type%22%3A%22openSettings%22%7D";
+
+        // Another site starts a navigation to the company and sends the link before that loads.
+        await session.OnUiAsync(() =>
+        {
+            view.Source = "https://other-site.example/";
+            return ((IWebView)view).Navigating(WebNavigationEvent.NewPage, "https://acme.app.tenants-host.example/");
+        });
+        await session.OnUiAsync(() => view.Source = openSettings);
+        await Task.Delay(300);
+        Assert.DoesNotContain("Impresoras", await session.RunAsync("show"));
+
+        await session.OnUiAsync(() => view.Source = "https://acme.app.tenants-host.example/");
+        await session.OnUiAsync(() => view.Source = openSettings);
+        await WaitForScreenAsync(session, "Impresoras");
     }
 
     /// <summary>

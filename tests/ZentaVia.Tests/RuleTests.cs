@@ -20,6 +20,7 @@ public sealed class RuleTests
     {
         Assert.Equal("https://acme.app.tenants-host.example/ventas/a.pdf", Request("""{"url":5,"pdfUrl":"a.pdf","href":"b.pdf"}""").Url);
         Assert.Equal("https://acme.app.tenants-host.example/ventas/b.pdf", Request("""{"href":"b.pdf"}""").Url);
+        Assert.Equal("https://acme.app.tenants-host.example/comandas/c.pdf", Request("\"/comandas/c.pdf\"").Url);
         Assert.Equal("QUJD", Request("""{"base64":"data:application/pdf;base64,QUJD"}""").Base64Pdf);
         Assert.Equal("QUJD", Request("""{"data":"QUJD"}""").Base64Pdf);
 
