@@ -19,7 +19,7 @@ public sealed class ScalePlatformService : IAsyncDisposable
 
     // UUID estándar y secundario para pasarela serial Bluetooth en este hardware
 
-    private static readonly Java.Util.UUID firstBitsUuid =
+    private static readonly Java.Util.UUID SecondarySerialServiceUuid =
         Java.Util.UUID.FromString("00001105-0000-1000-8000-00805f9b34fb")!;
 
     /// <summary>
@@ -28,7 +28,7 @@ public sealed class ScalePlatformService : IAsyncDisposable
     private static readonly Java.Util.UUID[] RfcommServiceUuidCandidates =
     [
         SerialPortServiceUuid,
-        firstBitsUuid
+        SecondarySerialServiceUuid
     ];
 
     private readonly Context? _context = Android.App.Application.Context;
@@ -294,7 +294,7 @@ public sealed class ScalePlatformService : IAsyncDisposable
 
                 for (var index = 0; index < count; index++)
                 {
-                    DecodeByte(BleByteDecoder.Decode(rx[index]), onFrame);
+                    DecodeByte(ScaleByteDecoder.Decode(rx[index]), onFrame);
                 }
 
                 // The buffer is cleared so stale bytes from a previous read never linger.
@@ -343,7 +343,7 @@ public sealed class ScalePlatformService : IAsyncDisposable
                 var decoded = new byte[count];
                 for (var index = 0; index < count; index++)
                 {
-                    decoded[index] = BleByteDecoder.Decode(buffer[index]);
+                    decoded[index] = ScaleByteDecoder.Decode(buffer[index]);
                 }
 
                 DecodeBytes(decoded, onFrame);
