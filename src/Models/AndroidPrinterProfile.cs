@@ -10,7 +10,7 @@ public sealed class AndroidPrinterProfile
     public string Name { get; set; } = string.Empty;
     public AndroidPrinterConnection Connection { get; set; } = AndroidPrinterConnection.NetworkTcp;
     public string Address { get; set; } = string.Empty;
-    public int Port { get; set; } = 9100;
+    public int Port { get; set; } = AppWebviewSettings.DefaultAndroidNetworkPort;
     public int PaperWidthMm { get; set; } = 80;
     public int WidthDots { get; set; } = 576;
     public int UsbVendorId { get; set; }

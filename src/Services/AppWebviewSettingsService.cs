@@ -44,17 +44,17 @@ public sealed class AppWebviewSettingsService
                 0)),
             ScaleBluetoothDeviceAddress = Preferences.Default.Get(ScaleBluetoothDeviceAddressKey, string.Empty),
             ScaleBluetoothDeviceName = Preferences.Default.Get(ScaleBluetoothDeviceNameKey, string.Empty),
-            ScaleVendorId = Preferences.Default.Get(ScaleVendorIdKey, 0x1a86),
-            ScaleProductId = Preferences.Default.Get(ScaleProductIdKey, 0x7523),
-            ScaleBaudRate = Preferences.Default.Get(ScaleBaudRateKey, 9600),
-            ScaleDataBits = Preferences.Default.Get(ScaleDataBitsKey, 8),
-            ScaleStopBits = Preferences.Default.Get(ScaleStopBitsKey, 1),
-            ScaleParity = Preferences.Default.Get(ScaleParityKey, "None"),
+            ScaleVendorId = Preferences.Default.Get(ScaleVendorIdKey, AppWebviewSettings.DefaultScaleVendorId),
+            ScaleProductId = Preferences.Default.Get(ScaleProductIdKey, AppWebviewSettings.DefaultScaleProductId),
+            ScaleBaudRate = Preferences.Default.Get(ScaleBaudRateKey, AppWebviewSettings.DefaultScaleBaudRate),
+            ScaleDataBits = Preferences.Default.Get(ScaleDataBitsKey, AppWebviewSettings.DefaultScaleDataBits),
+            ScaleStopBits = Preferences.Default.Get(ScaleStopBitsKey, AppWebviewSettings.DefaultScaleStopBits),
+            ScaleParity = Preferences.Default.Get(ScaleParityKey, AppWebviewSettings.DefaultScaleParity),
             AndroidPrinterConnection = (AndroidPrinterConnection)Preferences.Default.Get(
                 AndroidPrinterConnectionKey,
                 0),
             AndroidPrinterAddress = Preferences.Default.Get(AndroidPrinterAddressKey, string.Empty),
-            AndroidNetworkPort = Preferences.Default.Get(AndroidNetworkPortKey, 9100),
+            AndroidNetworkPort = Preferences.Default.Get(AndroidNetworkPortKey, AppWebviewSettings.DefaultAndroidNetworkPort),
             IosPrinterUrl = Preferences.Default.Get(IosPrinterUrlKey, string.Empty)
         };
 

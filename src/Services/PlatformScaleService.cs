@@ -325,7 +325,7 @@ public class PlatformScaleService : IScaleService
         var result = new StringBuilder();
         foreach (var value in bytes)
         {
-            if (value == 0x03)
+            if (value == ScaleFrameParser.EndOfFrame)
                 result.Append("<ETX>");
             else if (value is >= 0x20 and <= 0x7E)
                 result.Append((char)value);

@@ -122,8 +122,7 @@ public sealed class ScalePlatformService : IAsyncDisposable
         // connection.
         if (manager.HasPermission(driver.Device) is false)
         {
-            var permissionTask = RequestPermissionAsync(context, manager, driver.Device);
-            if (!await permissionTask)
+            if (!await RequestPermissionAsync(context, manager, driver.Device))
             {
                 throw new InvalidOperationException("Permiso USB del lector denegado.");
             }
